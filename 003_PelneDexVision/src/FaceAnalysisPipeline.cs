@@ -51,7 +51,7 @@ public sealed class FaceAnalysisPipeline(
         var detections = detector.Detect(
             bgrFrame,
             scoreThreshold: options.Thresholds.DetectionScore,
-            nmsIoU: options.Thresholds.NonMaximumSuppressionIoU,
+            nmsThreshold: options.Thresholds.NonMaximumSuppressionIoU,
             maxFaces: options.MaxFaces);
         // With no detections, the result is an empty list and alignment, quality, liveness and
         // embedding are all skipped.
@@ -93,9 +93,9 @@ public sealed class FaceAnalysisPipeline(
             }
 
             float[]? embedding = null;
-            // Only a Spoof outcome blocks the embedding. Unavailable and every other outcome still
+            // Only a SpoofSuspected outcome blocks the embedding. Unavailable and every other outcome still
             // produce one.
-            if (options.GenerateEmbeddings && liveness.Outcome is not LivenessOutcome.Spoof)
+            if (options.GenerateEmbeddings && liveness.Outcome is not LivenessOutcome.SpoofSuspected)
             {
                 // Must run before the next iteration, because the next TryAlign overwrites the
                 // shared crop.

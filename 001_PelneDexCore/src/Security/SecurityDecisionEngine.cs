@@ -223,8 +223,8 @@ public sealed class SecurityDecisionEngine
         if (hasConflictingKnown)
         {
             var reason = classification.Unknown > 0 && classification.Authorized == 0
-                ? SecurityReason.UnknownAuthorizedSplit
-                : SecurityReason.MultipleFaces;
+                ? SecurityReason.UnknownPersonConfirmed
+                : SecurityReason.PrivacyBreach;
             return EvaluateUnknown(now, reason);
         }
 
@@ -252,8 +252,7 @@ public sealed class SecurityDecisionEngine
     }
 
     private bool AcceptsObservations => _state is not
-        (SecurityState.Disabled or
-        SecurityState.ProtectionDisabled or
+        (SecurityState.ProtectionDisabled or
         SecurityState.WorkstationLocked or
         SecurityState.Suspended or
         SecurityState.LockRequested or

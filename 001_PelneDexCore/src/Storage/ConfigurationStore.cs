@@ -12,7 +12,8 @@ public sealed record SecurityEventQuery(
     DateTimeOffset? To = null,
     SecurityEventSeverity? MinimumSeverity = null,
     int Limit = 200,
-    int Offset = 0
+    int Offset = 0,
+    bool NewestFirst = true
 );
 
 /// <summary>

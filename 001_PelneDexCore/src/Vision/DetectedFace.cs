@@ -9,4 +9,4 @@ public sealed record DetectedFace(
     float DetectionScore,
     FaceQuality Quality,
     LivenessAssessment Liveness,
-    IdentityMatch Match);
+    IdentityMatch? Match);

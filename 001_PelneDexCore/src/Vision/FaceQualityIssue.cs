@@ -25,5 +25,6 @@ public enum FaceQualityIssue
     Occluded = 1 << 3,
     PoorExposure = 1 << 4,
     PartiallyOutsideFrame = 1 << 5,
-    LowDetectionConfidence = 1 << 6
+    LowDetectionConfidence = 1 << 6,
+    FaceCropUnusable = 1 << 7
 }

@@ -24,7 +24,7 @@ public sealed class FaceQualityEvaluator
         // pixel face scores 0.75, while anything under 80 is also flagged FaceTooSmall.
         var sizeScore = Math.Clamp(detection.Region.Width / (thresholds.MinimumFaceWidthPixels * 2.0), 0, 1);
         if (detection.Region.Width < thresholds.MinimumFaceWidthPixels)
-            issues |= FaceQualityIssue.FaceTooSmall;
+            issues |= FaceQualityIssue.TooSmall;
 
         var horizontalMargin = frameWidth * thresholds.FrameMarginRatio;
         var verticalMargin = frameHeight * thresholds.FrameMarginRatio;
@@ -32,14 +32,14 @@ public sealed class FaceQualityEvaluator
             detection.Region.Y < verticalMargin ||
             detection.Region.Right > frameWidth - horizontalMargin ||
             detection.Region.Bottom > frameHeight - verticalMargin)
-            issues |= FaceQualityIssue.FaceNearFrameEdge;
+            issues |= FaceQualityIssue.PartiallyOutsideFrame;
 
         var (sharpnessVariance, mean) = MeasureAppearance(alignedFace);
         // Sharpness uses the same saturating scale; a zero MinimumSharpness gives 0/0 as NaN, and
         // Math.Clamp passes NaN through into the total score.
         var sharpnessScore = Math.Clamp(sharpnessVariance / (thresholds.MinimumSharpness * 2), 0, 1);
         if (sharpnessVariance < thresholds.MinimumSharpness)
-            issues |= FaceQualityIssue.Blur;
+            issues |= FaceQualityIssue.Blurred;
 
         var exposureCenter = (thresholds.MinimumMeanLuminance + thresholds.MaximumMeanLuminance) / 2;
         var exposureRadius = (thresholds.MaximumMeanLuminance - thresholds.MinimumMeanLuminance) / 2;
@@ -49,7 +49,7 @@ public sealed class FaceQualityEvaluator
             ? 0
             : Math.Clamp(1 - Math.Abs(mean - exposureCenter) / exposureRadius, 0, 1);
         if (mean < thresholds.MinimumMeanLuminance || mean > thresholds.MaximumMeanLuminance)
-            issues |= FaceQualityIssue.Lighting;
+            issues |= FaceQualityIssue.PoorExposure;
 
         var (eyeRoll, noseOffset) = MeasurePose(detection.Landmarks);
         // The worse of roll and nose offset sets the pose score, each taken as a fraction of its
@@ -58,7 +58,7 @@ public sealed class FaceQualityEvaluator
             eyeRoll / thresholds.MaximumEyeRollRatio,
             noseOffset / thresholds.MaximumNoseOffsetRatio), 0, 1);
         if (eyeRoll > thresholds.MaximumEyeRollRatio || noseOffset > thresholds.MaximumNoseOffsetRatio)
-            issues |= FaceQualityIssue.UnstableHeadPose;
+            issues |= FaceQualityIssue.ExtremeAngle;
 
         // Weights sum to 1, so the score stays within 0 to 1 when every part score does; the final
         // clamp is kept as a guard.
@@ -71,7 +71,7 @@ public sealed class FaceQualityEvaluator
 
     private static (double Variance, double Mean) MeasureAppearance(Mat alignedFace)
     {
-        // An empty crop yields zero sharpness and zero mean, which marks it both Blur and Lighting
+        // An empty crop yields zero sharpness and zero mean, which marks it both Blurred and PoorExposure
         // whenever the minimums are positive.
         if (alignedFace.Empty()) return (0, 0);
 

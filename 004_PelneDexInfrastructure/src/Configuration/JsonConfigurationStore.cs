@@ -5,6 +5,7 @@ using PelneDex.Core.Configuration;
 using PelneDex.Core.Security;
 using PelneDex.Core.Storage;
 using PelneDex.Core.Vision;
+using PelneDex.Infrastructure.Storage;
 
 namespace PelneDex.Infrastructure.Configuration;
 
@@ -29,30 +30,30 @@ public sealed class JsonConfigurationStore : IConfigurationStore
             // rather than Missing.
             var defaults = AppConfiguration.Default;
             Save(defaults);
-            return new ConfigurationLoadResult(defaults, ConfigurationLoadStatus.Missing, Array.Empty<ValidationIssue>());
+            return new ConfigurationLoadResult(defaults, ConfigurationLoadStatus.Created, Array.Empty<ValidationIssue>());
         }
 
         JsonObject? root;
         try
         {
             // A document whose top level is not an object yields null here and is reported as
-            // Corrupt below, not thrown.
+            // Corrupted below, not thrown.
             root = JsonNode.Parse(File.ReadAllText(_paths.ConfigurationPath, Encoding.UTF8)) as JsonObject;
         }
         catch (JsonException)
         {
             // Damaged or unreadable files fall back to defaults in memory only; the file is left
             // as is, unlike the missing case.
-            return new ConfigurationLoadResult(AppConfiguration.Default, ConfigurationLoadStatus.Corrupt, Array.Empty<ValidationIssue>());
+            return new ConfigurationLoadResult(AppConfiguration.Default, ConfigurationLoadStatus.Corrupted, Array.Empty<ValidationIssue>());
         }
         catch (IOException)
         {
-            return new ConfigurationLoadResult(AppConfiguration.Default, ConfigurationLoadStatus.Corrupt, Array.Empty<ValidationIssue>());
+            return new ConfigurationLoadResult(AppConfiguration.Default, ConfigurationLoadStatus.Corrupted, Array.Empty<ValidationIssue>());
         }
 
         if (root is null)
         {
-            return new ConfigurationLoadResult(AppConfiguration.Default, ConfigurationLoadStatus.Corrupt, Array.Empty<ValidationIssue>());
+            return new ConfigurationLoadResult(AppConfiguration.Default, ConfigurationLoadStatus.Corrupted, Array.Empty<ValidationIssue>());
         }
 
         // Parsing never throws on bad fields; each wrong-typed or absent field takes its fallback,
@@ -71,8 +72,8 @@ public sealed class JsonConfigurationStore : IConfigurationStore
         // If even the fallback is invalid, plain defaults are used and the fallback's issues are
         // reported instead.
         return fallbackIssues.Count == 0
-            ? new ConfigurationLoadResult(fallback, ConfigurationLoadStatus.SimplifiedForSafety, issues)
-            : new ConfigurationLoadResult(AppConfiguration.Default, ConfigurationLoadStatus.Corrupt, fallbackIssues);
+            ? new ConfigurationLoadResult(fallback, ConfigurationLoadStatus.Repaired, issues)
+            : new ConfigurationLoadResult(AppConfiguration.Default, ConfigurationLoadStatus.Corrupted, fallbackIssues);
     }
 
     /// <summary>Writes configuration atomically without persisting credential material.</summary>
@@ -93,8 +94,8 @@ public sealed class JsonConfigurationStore : IConfigurationStore
         var logging = Section(root, "logging");
         // The profile is read first because the policy fallbacks below come from that profile, not
         // from fixed defaults.
-        var profile = Enum(root, "profile", SecurityProfile.Standard);
-        // An unknown or misspelled profile falls back to Standard, and so do its policy defaults.
+        var profile = Enum(root, "profile", SecurityProfile.Balanced);
+        // An unknown or misspelled profile falls back to Balanced, and so do its policy defaults.
         var security = SecurityPolicy.ForProfile(profile);
         // Thresholds, quality, processing and logging fall back to fixed defaults whatever the
         // profile is.

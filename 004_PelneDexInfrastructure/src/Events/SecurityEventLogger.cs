@@ -41,7 +41,7 @@ public sealed class SecurityEventLogger : ISecurityEventSink
 
         LogLevel level = severity switch
         {
-            SecurityEventSeverity.Error => LogLevel.Error,
+            SecurityEventSeverity.Critical => LogLevel.Error,
             SecurityEventSeverity.Warning => LogLevel.Warning,
             _ => LogLevel.Information
         };
