@@ -122,11 +122,12 @@ public sealed class OpenCvCameraCapture(
         return CameraOpenResult.Opened;
     }
 
-    /// <summary>Idempotent; the status keeps the last open or grab's outcome.</summary>
+    /// <summary>Idempotent; a closed capture reads as not configured again, as before its first open.</summary>
     private void CloseCore()
     {
         _capture?.Dispose();
         _capture = null;
+        _status = CameraStatus.NotConfigured;
         _frameWidth = 0;
         _frameHeight = 0;
     }
