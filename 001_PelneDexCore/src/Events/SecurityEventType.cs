@@ -55,5 +55,8 @@ public enum SecurityEventType
     OwnerGuardSettingsChanged = 33,
     OwnerPassphraseChanged = 34,
     OwnerGraceStarted = 35,
-    OwnerGraceEnded = 36
+    OwnerGraceEnded = 36,
+
+    /// <summary>A user's validity window was changed.</summary>
+    UserValidityChanged = 37
 }

@@ -255,6 +255,15 @@ public static class AzerbaijaniStrings
         ["Event.ModelIntegrityFailed"] = "Model bütövlüyü pozulub",
         ["Event.StorageFailure"] = "Yaddaş xətası",
         ["Event.CriticalError"] = "Kritik xəta",
+        ["Event.OwnerGuardChallenged"] = "Sahib yoxlaması istənildi",
+        ["Event.OwnerGuardPassed"] = "Sahib yoxlaması keçildi",
+        ["Event.OwnerGuardFailed"] = "Sahib yoxlaması uğursuz oldu",
+        ["Event.OwnerGuardLockout"] = "Sahib yoxlaması müvəqqəti bloklandı",
+        ["Event.OwnerGuardSettingsChanged"] = "Sahib yoxlaması parametrləri dəyişdi",
+        ["Event.OwnerPassphraseChanged"] = "Sahib şifrəsi dəyişdi",
+        ["Event.OwnerGraceStarted"] = "Sahib jesti ilə güzəşt başladı",
+        ["Event.OwnerGraceEnded"] = "Sahib jesti ilə güzəşt bitdi",
+        ["Event.UserValidityChanged"] = "İstifadəçinin etibarlılıq müddəti dəyişdi",
 
         // ----- Severity ----------------------------------------------------
         ["Severity.Information"] = "Məlumat",
@@ -295,6 +304,7 @@ public static class AzerbaijaniStrings
         ["Enroll.Quality.PoorExposure"] = "İşıq uyğun deyil.",
         ["Enroll.Quality.PartiallyOutsideFrame"] = "Üz kadrdan kənara çıxır.",
         ["Enroll.Quality.LowDetectionConfidence"] = "Üz aydın seçilmir.",
+        ["Enroll.Quality.FaceCropUnusable"] = "Üz təsviri emal oluna bilmədi, yenidən cəhd edin.",
         ["Enroll.Success"] = "Qeydiyyat tamamlandı.",
         ["Enroll.Failed"] = "Qeydiyyat tamamlanmadı.",
         ["Enroll.DuplicateTitle"] = "Oxşar profil tapıldı",

@@ -13,34 +13,6 @@ public enum AppSection
     About
 }
 
-public enum ProtectionStatusKind
-{
-    SetupRequired,
-    Inactive,
-    Starting,
-    Active,
-    WaitingForCamera,
-    Verifying,
-    Grace,
-    UnknownPerson,
-    SpoofSuspected,
-    Degraded,
-    Locking,
-    Locked,
-    Suspended,
-    Error
-}
-
-public enum PrimaryActionKind
-{
-    CompleteSetup,
-    AddOwner,
-    SelectCamera,
-    StartProtection,
-    StopProtection,
-    Unavailable
-}
-
 /// <summary>
 /// Values are powers of two so several issues can be combined; None must stay zero so an empty set
 /// compares equal to it.

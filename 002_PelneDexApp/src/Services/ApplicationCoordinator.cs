@@ -101,8 +101,8 @@ public sealed class ApplicationCoordinator : IDisposable
         else if (_configuration.Current.MonitoringEnabled)
         {
             _configuration.Update(current => current with { MonitoringEnabled = false });
-            _events.Publish(SecurityEventType.ProtectionFailedClosed,
-                            SecurityEventSeverity.Error, _health.Issues.ToString());
+            _events.Publish(SecurityEventType.ProtectionDisabled,
+                            SecurityEventSeverity.Critical, _health.Issues.ToString());
         }
     }
 

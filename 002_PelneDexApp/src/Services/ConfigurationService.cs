@@ -52,12 +52,12 @@ public sealed class ConfigurationService
             case ConfigurationLoadStatus.Repaired:
                 _logger.LogWarning("Configuration contained {IssueCount} invalid values", result.Issues.Count);
                 _events.Publish(SecurityEventType.ConfigurationChanged, SecurityEventSeverity.Warning,
-                                details: "Repaired");
+                                context: "Repaired");
                 break;
             case ConfigurationLoadStatus.Corrupted:
                 _logger.LogError("Configuration file was unreadable and safe defaults are in effect");
-                _events.Publish(SecurityEventType.ConfigurationCorrupted, SecurityEventSeverity.Error,
-                                details: "Corrupted");
+                _events.Publish(SecurityEventType.StorageFailure, SecurityEventSeverity.Critical,
+                                context: "Corrupted");
                 break;
         }
 

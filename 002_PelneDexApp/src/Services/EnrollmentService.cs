@@ -132,8 +132,8 @@ public sealed class EnrollmentService : IDisposable
             configuration.Thresholds,
             configuration.QualityThresholds,
             configuration.Processing.MaxTrackedFaces,
-            ComputeEmbedding: true,
-            RunLiveness: true));
+            GenerateEmbeddings: true,
+            EvaluateLiveness: true));
 
         if (analysis.Count == 0)
         {
@@ -156,12 +156,12 @@ public sealed class EnrollmentService : IDisposable
 
         switch (face.Liveness.Outcome)
         {
-            case LivenessOutcome.Failed:
+            case LivenessOutcome.SpoofSuspected:
                 // Only a definite liveness failure raises a security event. Uncertain results are
                 // just rejected, so the person can try again.
-                _events.Publish(SecurityEventType.LivenessFailed, SecurityEventSeverity.Warning, nameof(EnrollmentService));
+                _events.Publish(SecurityEventType.SpoofSuspected, SecurityEventSeverity.Warning, nameof(EnrollmentService));
                 return Rejected(EnrollmentRejection.LivenessFailed, issues, face.Quality.Score, face.Liveness.Confidence, preview);
-            case LivenessOutcome.Passed:
+            case LivenessOutcome.Live:
                 break;
             default:
                 return Rejected(EnrollmentRejection.LivenessUncertain, issues, face.Quality.Score, face.Liveness.Confidence, preview);
@@ -215,7 +215,7 @@ public sealed class EnrollmentService : IDisposable
             // An Owner may only be enrolled when the id being replaced already belongs to an
             // owner, or when no enabled owner exists yet.
             var replacingOwner = replacingUserId is { } ownerReplacementId && _users.Find(ownerReplacementId) is { Role: UserRole.Owner };
-            if (!replacingOwner && _users.CountOwners(includeDisabled: false) > 0)
+            if (!replacingOwner && _users.CountOwners(enabledOnly: true) > 0)
             {
                 return new EnrollmentOutcome(false, Guid.Empty, null, null, null);
             }
@@ -280,7 +280,7 @@ public sealed class EnrollmentService : IDisposable
         // replaced user.
         _directory.Refresh();
         _templateCache.Refresh();
-        _events.Publish(existing is null ? SecurityEventType.UserEnrolled : SecurityEventType.UserReplaced, SecurityEventSeverity.Info, role.ToString());
+        _events.Publish(existing is null ? SecurityEventType.UserEnrolled : SecurityEventType.UserReEnrolled, SecurityEventSeverity.Information, role.ToString());
         // Success closes the camera and clears the samples. The outcome is built from locals, so
         // clearing them here is fine.
         EndSessionCore();

@@ -95,11 +95,11 @@ public sealed class MonitoringService : IDisposable
 
             if (!_vision.IsAvailable)
             {
-                _events.Publish(SecurityEventType.EnginesUnavailable, SecurityEventSeverity.Warning, _vision.Integrity.Status.ToString());
+                _events.Publish(SecurityEventType.ModelIntegrityFailed, SecurityEventSeverity.Warning, _vision.Integrity.Status.ToString());
 
                 lock (_engineGate)
                 {
-                    ApplyDecision(_engine.ReportFault(SecurityReason.EnginesUnavailable));
+                    ApplyDecision(_engine.ReportFault(SecurityReason.EngineFault));
                 }
 
                 return;
@@ -113,12 +113,12 @@ public sealed class MonitoringService : IDisposable
             {
                 _logger.LogError("Monitoring refused to start: {TemplateCount} enrolled templates, health {Health}",
                     _templates.Templates.Count, _health.Issues);
-                _events.Publish(SecurityEventType.FaceMissed, SecurityEventSeverity.Warning, _health.Issues.ToString());
+                _events.Publish(SecurityEventType.MonitoringDegraded, SecurityEventSeverity.Warning, _health.Issues.ToString());
                 return;
             }
 
             lock (_engineGate) _engine.EnableMonitoring();
-            _events.Publish(SecurityEventType.MonitoringStarted);
+            _events.Publish(SecurityEventType.ProtectionEnabled, SecurityEventSeverity.Information);
             _cancellation = new CancellationTokenSource();
             // The worker is a background thread, so it never keeps the process alive on exit.
             _worker = new Thread(() => Run(_cancellation.Token))
@@ -157,7 +157,7 @@ public sealed class MonitoringService : IDisposable
         ReleaseCamera();
 
         lock (_engineGate) _engine.DisableMonitoring();
-        _events.Publish(SecurityEventType.MonitoringStopped, SecurityEventSeverity.Notice);
+        _events.Publish(SecurityEventType.ProtectionDisabled, SecurityEventSeverity.Information);
         PublishSnapshot(CreateIdleSnapshot());
     }
 
@@ -257,11 +257,11 @@ public sealed class MonitoringService : IDisposable
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {
                 _logger.LogError(exception, "Monitoring cycle failed");
-                _events.Publish(SecurityEventType.ConfigurationError, SecurityEventSeverity.Warning, exception.GetType().Name);
+                _events.Publish(SecurityEventType.CriticalError, SecurityEventSeverity.Warning, exception.GetType().Name);
 
                 lock (_engineGate)
                 {
-                    ApplyDecision(_engine.ReportFault(SecurityReason.EnginesUnavailable));
+                    ApplyDecision(_engine.ReportFault(SecurityReason.EngineFault));
                 }
 
                 break;
@@ -275,7 +275,7 @@ public sealed class MonitoringService : IDisposable
 
         // Checked before the lease, so a locked or remote session releases the camera even while a
         // lease is pending.
-        if (_sessionMonitor.CurrentState is WindowsSessionState.Locked or WindowsSessionState.Remote)
+        if (_sessionMonitor.CurrentState is WindowsSessionState.Locked or WindowsSessionState.Disconnected)
         {
             // Never run recognition against the lock screen.
             ReleaseCamera();
@@ -310,7 +310,7 @@ public sealed class MonitoringService : IDisposable
             configuration.QualityThresholds,
             configuration.Processing.MaxTrackedFaces,
             EvaluateLiveness: true,
-            ProduceEmbeddings: true));
+            GenerateEmbeddings: true));
 
         var templates = _templates.Templates;
         var detected = new List<DetectedFace>(analyzed.Count);
@@ -447,7 +447,7 @@ public sealed class MonitoringService : IDisposable
         {
             // Grace needs a Confirmed match to the guarded owner and a liveness result that allows
             // authorization. A weaker match or a spoofed face never counts.
-            if (face.Match is { Confidence: IdentityConfidence.Confirmed } match && match.UserId == ownerId
+            if (face.Match is { Confidence: IdentityConfidence.Authorized } match && match.UserId == ownerId
                 && face.Liveness.AllowsAuthorization)
             {
                 return true;
@@ -477,7 +477,7 @@ public sealed class MonitoringService : IDisposable
         // grace while the engine still runs the normal policy.
         Interlocked.Exchange(ref _graceUntilTicks, until.UtcTicks);
         _graceFingerCount = fingers;
-        _events.Publish(SecurityEventType.GestureGraceStarted, SecurityEventSeverity.Notice, $"{minutes}min");
+        _events.Publish(SecurityEventType.OwnerGraceStarted, SecurityEventSeverity.Information, $"{minutes}min");
         _logger.LogInformation("Owner gesture grace started: {Minutes} minute(s), {Fingers} finger(s)", minutes, fingers);
     }
 
@@ -493,7 +493,7 @@ public sealed class MonitoringService : IDisposable
             _engine.UpdatePolicy(_configuration.Current.Policy);
         }
 
-        _events.Publish(SecurityEventType.GestureGraceEnded);
+        _events.Publish(SecurityEventType.OwnerGraceEnded, SecurityEventSeverity.Information);
     }
 
     private void ResetGestureTracking()
@@ -552,16 +552,16 @@ public sealed class MonitoringService : IDisposable
     {
         if (decision.StateChanged) LogStateTransition(decision);
 
-        // Only StartLockCountdown triggers a lock. Other actions are logged above and nothing
+        // Only RequestWorkstationLock triggers a lock. Other actions are logged above and nothing
         // more.
-        if (decision.Action != SecurityAction.StartLockCountdown) return;
+        if (decision.Action != SecurityAction.RequestWorkstationLock) return;
 
-        _events.Publish(SecurityEventType.LockCountdownStarted, SecurityEventSeverity.Warning, decision.Reason.ToString());
+        _events.Publish(SecurityEventType.WorkstationLockRequested, SecurityEventSeverity.Warning, decision.Reason.ToString());
 
         // A failed lock request is only reported, and the engine state is left as it is.
         if (!_locker.RequestLock())
         {
-            _events.Publish(SecurityEventType.ConfigurationError, SecurityEventSeverity.Warning, "IWorkstationLocker");
+            _events.Publish(SecurityEventType.CriticalError, SecurityEventSeverity.Warning, "IWorkstationLocker");
         }
     }
 
@@ -574,21 +574,16 @@ public sealed class MonitoringService : IDisposable
 
         var type = decision.State switch
         {
-            SecurityState.PresenceUncertain => SecurityEventType.PresenceUncertain,
-            SecurityState.AbsenceSuspected => SecurityEventType.AbsenceSuspected,
-            SecurityState.CountdownRunning => SecurityEventType.CountdownStarted,
-            SecurityState.CameraRecoveryHalted => SecurityEventType.ConfigurationError,
-            _ => SecurityEventType.AuthorizationChanged
+            SecurityState.CameraUnavailable => SecurityEventType.CameraUnavailable,
+            _ => SecurityEventType.SecurityStateChanged
         };
 
-        var severity = type is SecurityEventType.PresenceUncertain or SecurityEventType.AbsenceSuspected or SecurityEventType.CountdownStarted
-            ? SecurityEventSeverity.Notice
-            : type == SecurityEventType.ConfigurationError ? SecurityEventSeverity.Warning : SecurityEventSeverity.Info;
+        var severity = decision.State == SecurityState.CameraUnavailable ? SecurityEventSeverity.Warning : SecurityEventSeverity.Information;
 
-        // The Suspicious reason overrides the type chosen from the state.
-        if (decision.Reason is SecurityReason.Suspicious) // a takeover attempt is notable beyond a plain state change
+        // A spoof reason overrides the type chosen from the state.
+        if (decision.Reason is SecurityReason.SpoofSuspected or SecurityReason.SpoofConfirmed) // a takeover attempt is notable beyond a plain state change
         {
-            type = SecurityEventType.SuspiciousPresentation;
+            type = SecurityEventType.SpoofSuspected;
             severity = SecurityEventSeverity.Warning;
         }
 
@@ -597,17 +592,17 @@ public sealed class MonitoringService : IDisposable
 
     private bool EnsureCameraOpen(AppConfiguration configuration, out CameraStatus status)
     {
-        // The device is reused only while it is still Available. A camera that dropped is closed,
-        // reopened, and reports CameraReconnected.
-        if (_cameraOwned && _camera.Status == CameraStatus.Available)
+        // The device is reused only while it is still Ok. A camera that dropped is closed,
+        // reopened, and reports CameraRestored.
+        if (_cameraOwned && _camera.Status == CameraStatus.Ok)
         {
-            status = CameraStatus.Available;
+            status = CameraStatus.Ok;
             return true;
         }
 
         if (string.IsNullOrWhiteSpace(configuration.CameraDeviceId))
         {
-            status = CameraStatus.NoCameraSelected;
+            status = CameraStatus.NotConfigured;
             return false;
         }
 
@@ -616,12 +611,12 @@ public sealed class MonitoringService : IDisposable
             configuration.Processing.RequestedCaptureWidth,
             configuration.Processing.RequestedCaptureHeight);
 
-        _cameraOwned = result == CameraOpenResult.Success;
+        _cameraOwned = result == CameraOpenResult.Opened;
         status = _camera.Status;
 
         if (_cameraOwned)
         {
-            _events.Publish(SecurityEventType.CameraReconnected);
+            _events.Publish(SecurityEventType.CameraRestored, SecurityEventSeverity.Information);
         }
 
         return _cameraOwned;
@@ -671,10 +666,10 @@ public sealed class MonitoringService : IDisposable
         var rate = processing.AdaptiveRateEnabled
             ? state switch
             {
-                SecurityState.PresenceUncertain or SecurityState.Verifying or SecurityState.UnknownFace
-                    or SecurityState.SuspiciousPresentation or SecurityState.ManualReviewRequired or SecurityState.AbsenceSuspected => processing.ElevatedInferenceRate,
-                SecurityState.Away => processing.IdleInferenceRate,
-                SecurityState.Locked or SecurityState.LockedByOtherAction or SecurityState.Suspended => processing.IdleInferenceRate,
+                SecurityState.RecognitionUncertain or SecurityState.RecoveringAfterUnlock or SecurityState.UnknownPersonDetected
+                    or SecurityState.SpoofSuspected or SecurityState.CameraUnavailable or SecurityState.PresenceGracePeriod => processing.ElevatedInferenceRate,
+                SecurityState.LockRequested => processing.IdleInferenceRate,
+                SecurityState.WorkstationLocked or SecurityState.Suspended => processing.IdleInferenceRate,
                 _ => processing.NormalInferenceRate
             }
             : processing.NormalInferenceRate;
@@ -708,11 +703,11 @@ public sealed class MonitoringService : IDisposable
             _timeProvider.GetUtcNow(),
             _engine.State,
             SecurityReason.None,
-            CameraStatus.NoCameraSelected,
+            CameraStatus.NotConfigured,
             0,
             null,
             0,
-            LivenessOutcome.Unknown,
+            LivenessOutcome.Unavailable,
             0,
             0,
             FaceQualityIssue.None,
@@ -731,17 +726,16 @@ public sealed class MonitoringService : IDisposable
             switch (state)
             {
                 case WindowsSessionState.Locked:
-                    _events.Publish(SecurityEventType.SessionLocked);
+                    _events.Publish(SecurityEventType.WorkstationLocked, SecurityEventSeverity.Information);
                     ApplyDecision(_engine.SessionLocked());
                     break;
                 case WindowsSessionState.Active:
-                    _events.Publish(SecurityEventType.SessionUnlocked);
+                    _events.Publish(SecurityEventType.WorkstationUnlocked, SecurityEventSeverity.Information);
                     ApplyDecision(_engine.SessionUnlocked());
                     break;
                 // Remote sessions are treated like suspension, and the worker releases the camera
                 // for them as well.
-                case WindowsSessionState.Remote:
-                case WindowsSessionState.RemoteDisconnected:
+                case WindowsSessionState.Disconnected:
                     ApplyDecision(_engine.Suspending());
                     break;
             }
@@ -752,17 +746,17 @@ public sealed class MonitoringService : IDisposable
     {
         lock (_engineGate)
         {
-            if (transition == PowerTransition.Suspend)
+            if (transition == PowerTransition.Suspending)
             {
                 // The camera is released on suspend, so the device is reopened after resume rather
                 // than reused.
                 ReleaseCamera();
-                _events.Publish(SecurityEventType.Suspend);
+                _events.Publish(SecurityEventType.SessionSuspended, SecurityEventSeverity.Information);
                 ApplyDecision(_engine.Suspending());
             }
             else
             {
-                _events.Publish(SecurityEventType.Resume);
+                _events.Publish(SecurityEventType.SessionResumed, SecurityEventSeverity.Information);
                 ApplyDecision(_engine.Resumed());
             }
         }

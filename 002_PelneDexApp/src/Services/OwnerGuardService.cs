@@ -1,3 +1,4 @@
+using System.IO;
 using PelneDex.Core.Biometrics;
 using PelneDex.Core.Events;
 using PelneDex.Core.Security.OwnerGuard;
@@ -154,9 +155,9 @@ public sealed class OwnerGuardService
                 // yields FaceOnly.
                 return _data.Settings.Mode switch
                 {
-                    OwnerVerificationMode.PassphraseAndFace when hasFace && hasPassphrase => OwnerVerificationMode.PassphraseAndFace,
-                    OwnerVerificationMode.PassphraseAndFace when hasFace => OwnerVerificationMode.FaceOnly,
-                    OwnerVerificationMode.PassphraseAndFace => OwnerVerificationMode.PassphraseOnly,
+                    OwnerVerificationMode.FaceAndPassphrase when hasFace && hasPassphrase => OwnerVerificationMode.FaceAndPassphrase,
+                    OwnerVerificationMode.FaceAndPassphrase when hasFace => OwnerVerificationMode.FaceOnly,
+                    OwnerVerificationMode.FaceAndPassphrase => OwnerVerificationMode.PassphraseOnly,
                     OwnerVerificationMode.PassphraseOnly when hasPassphrase => OwnerVerificationMode.PassphraseOnly,
                     OwnerVerificationMode.PassphraseOnly when hasFace => OwnerVerificationMode.FaceOnly,
                     OwnerVerificationMode.FaceOnly when hasFace => OwnerVerificationMode.FaceOnly,
@@ -224,7 +225,7 @@ public sealed class OwnerGuardService
         }
         // Events and Changed are raised after the lock is released, so handlers that call back
         // into this service do not run while holding _gate.
-        _events.Publish(SecurityEventType.OwnerGuardVerified, SecurityEventSeverity.Info);
+        _events.Publish(SecurityEventType.OwnerGuardPassed, SecurityEventSeverity.Information);
     }
 
     /// <summary>Records a failed verification; after the configured number of failures a lockout begins.</summary>
@@ -250,7 +251,7 @@ public sealed class OwnerGuardService
             PersistLocked();
         }
         _events.Publish(
-            lockedOut ? SecurityEventType.OwnerGuardLockedOut : SecurityEventType.OwnerGuardFailed,
+            lockedOut ? SecurityEventType.OwnerGuardLockout : SecurityEventType.OwnerGuardFailed,
             lockedOut ? SecurityEventSeverity.Critical : SecurityEventSeverity.Warning);
     }
 
@@ -283,7 +284,7 @@ public sealed class OwnerGuardService
             _data = _data with { Passphrase = secret, FailedAttempts = 0, LockedUntil = null };
             PersistLocked();
         }
-        _events.Publish(SecurityEventType.OwnerGuardPassphraseChanged, SecurityEventSeverity.Warning);
+        _events.Publish(SecurityEventType.OwnerPassphraseChanged, SecurityEventSeverity.Warning);
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
@@ -296,7 +297,7 @@ public sealed class OwnerGuardService
             _data = _data with { Passphrase = null };
             PersistLocked();
         }
-        _events.Publish(SecurityEventType.OwnerGuardPassphraseChanged, SecurityEventSeverity.Warning);
+        _events.Publish(SecurityEventType.OwnerPassphraseChanged, SecurityEventSeverity.Warning);
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
@@ -317,7 +318,7 @@ public sealed class OwnerGuardService
 
     /// <summary>Records that the protection was shown, so operators can audit prompt frequency.</summary>
     public void NotifyChallenge() =>
-        _events.Publish(SecurityEventType.OwnerGuardChallenged, SecurityEventSeverity.Info);
+        _events.Publish(SecurityEventType.OwnerGuardChallenged, SecurityEventSeverity.Information);
 
     /// <summary>Must be called while <see cref="_gate"/> is held.</summary>
     private void PersistLocked()

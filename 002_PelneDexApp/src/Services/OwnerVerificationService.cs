@@ -133,7 +133,8 @@ public sealed class OwnerVerificationService
             var preview = CapturePreview();
             var faces = _vision.Pipeline.Analyze(_processingFrame, new FaceAnalysisOptions(
                 configuration.Thresholds, configuration.QualityThresholds,
-                configuration.Processing.MaxTrackedFaces));
+                configuration.Processing.MaxTrackedFaces,
+                EvaluateLiveness: true, GenerateEmbeddings: true));
 
             // best is raised by every live, usable single face, including ones that end as
             // NotOwner, so the reported similarity is the highest seen, not the deciding one.
@@ -178,7 +179,7 @@ public sealed class OwnerVerificationService
 
         var face = faces[0];
         if (!face.Quality.IsUsable) return OwnerFaceOutcome.LowQuality;
-        if (face.Liveness.Outcome == LivenessOutcome.Spoof) return OwnerFaceOutcome.Spoof;
+        if (face.Liveness.Outcome == LivenessOutcome.SpoofSuspected) return OwnerFaceOutcome.Spoof;
         // Any liveness result other than Live or Spoof counts as low quality, so an undecided
         // check never passes.
         if (face.Liveness.Outcome != LivenessOutcome.Live) return OwnerFaceOutcome.LowQuality;
@@ -188,7 +189,7 @@ public sealed class OwnerVerificationService
         if (match.Similarity > bestSimilarity) bestSimilarity = match.Similarity;
         // Both high confidence and a returned id equal to the Owner's are required; a medium match
         // reports NotOwner.
-        return match is { Confidence: IdentityConfidence.High, UserId: { } id } && id == ownerId
+        return match is { Confidence: IdentityConfidence.Authorized, UserId: { } id } && id == ownerId
             ? OwnerFaceOutcome.Verified
             : OwnerFaceOutcome.NotOwner;
     }
@@ -203,10 +204,10 @@ public sealed class OwnerVerificationService
             var result = _camera.Open(configuration.CameraDeviceId,
                 configuration.Processing.RequestedCaptureWidth,
                 configuration.Processing.RequestedCaptureHeight);
-            if (result == CameraOpenResult.Success) return true;
+            if (result == CameraOpenResult.Opened) return true;
             // Permission denied and in use are not retried, as waiting is not expected to change
             // them within the budget.
-            if (result is CameraOpenResult.PermissionDenied or CameraOpenResult.InUse)
+            if (result is CameraOpenResult.PermissionDenied or CameraOpenResult.Busy)
             {
                 _logger.LogWarning("Owner verification camera unavailable: {Result}", result);
                 return false;

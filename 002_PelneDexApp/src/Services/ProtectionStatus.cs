@@ -86,27 +86,27 @@ public static class ProtectionStatusEvaluator
         // Active.
         return state switch
         {
-            SecurityState.ActiveTrusted =>
+            SecurityState.Protected =>
                 new ProtectionStatus(ProtectionStatusKind.Active, "Protection.Active", "OkBrush"),
-            SecurityState.StartingUp =>
+            SecurityState.StartingMonitoring =>
                 new ProtectionStatus(ProtectionStatusKind.Starting, "Protection.Starting", "WarnBrush"),
-            SecurityState.GracePeriod =>
+            SecurityState.PresenceGracePeriod =>
                 new ProtectionStatus(ProtectionStatusKind.Grace, "Protection.Grace", "WarnBrush"),
-            SecurityState.VerifyingIdentity or SecurityState.ChallengePending =>
+            SecurityState.RecognitionUncertain or SecurityState.RecoveringAfterUnlock =>
                 new ProtectionStatus(ProtectionStatusKind.Verifying, "Protection.Verifying", "WarnBrush"),
             SecurityState.UnknownPersonDetected =>
                 new ProtectionStatus(ProtectionStatusKind.UnknownPerson, "Protection.UnknownPerson", "DangerBrush"),
             SecurityState.SpoofSuspected =>
                 new ProtectionStatus(ProtectionStatusKind.SpoofSuspected, "Protection.SpoofSuspected", "DangerBrush"),
-            SecurityState.WaitingForCamera =>
+            SecurityState.CameraUnavailable =>
                 new ProtectionStatus(ProtectionStatusKind.WaitingForCamera, "Protection.WaitingForCamera", "WarnBrush"),
-            SecurityState.Locking =>
+            SecurityState.LockRequested =>
                 new ProtectionStatus(ProtectionStatusKind.Locking, "Protection.Locking", "DangerBrush"),
-            SecurityState.LockedByLockScope =>
+            SecurityState.WorkstationLocked =>
                 new ProtectionStatus(ProtectionStatusKind.Locked, "Protection.Locked", "TertiaryForegroundBrush"),
             SecurityState.Suspended =>
                 new ProtectionStatus(ProtectionStatusKind.Suspended, "Protection.Suspended", "TertiaryForegroundBrush"),
-            SecurityState.ErrorRecovering =>
+            SecurityState.Error =>
                 new ProtectionStatus(ProtectionStatusKind.Error, "Protection.Error", "DangerBrush"),
             _ => new ProtectionStatus(ProtectionStatusKind.Inactive, "Protection.Inactive", "TertiaryForegroundBrush"),
         };

@@ -54,8 +54,8 @@ public sealed class UserManagementService : IUserManagementService
         }
         _users.Upsert(user with { Enabled = enabled, UpdatedAt = _timeProvider.GetUtcNow() });
         Invalidate();
-        _events.Publish(enabled ? SecurityEventType.UserEnabledChanged : SecurityEventType.UserDisabledChanged,
-            SecurityEventSeverity.Informational, user.Role.ToString());
+        _events.Publish(enabled ? SecurityEventType.UserEnabled : SecurityEventType.UserDisabled,
+            SecurityEventSeverity.Information, user.Role.ToString());
         return UserOperationResult.Succeeded;
     }
 
@@ -77,7 +77,7 @@ public sealed class UserManagementService : IUserManagementService
             _templates.Delete(user.BiometricTemplateReference);
         }
         Invalidate();
-        _events.Publish(SecurityEventType.UserRemoved, SecurityEventSeverity.Informational,
+        _events.Publish(SecurityEventType.UserRevoked, SecurityEventSeverity.Information,
             user.Role.ToString());
         return UserOperationResult.Succeeded;
     }
@@ -109,7 +109,7 @@ public sealed class UserManagementService : IUserManagementService
         if (user is null) { return UserOperationResult.UserNotFound; }
         _users.Upsert(user with { ValidFrom = validFrom, ValidUntil = validUntil, UpdatedAt = _timeProvider.GetUtcNow() });
         Invalidate();
-        _events.Publish(SecurityEventType.UserValidityChanged, SecurityEventSeverity.Informational, "TrySetValidity");
+        _events.Publish(SecurityEventType.UserValidityChanged, SecurityEventSeverity.Information, "TrySetValidity");
         return UserOperationResult.Succeeded;
     }
 
@@ -123,7 +123,7 @@ public sealed class UserManagementService : IUserManagementService
         var expired = _directory.ExpiredSince(now);
         foreach (var user in expired)
         {
-            _events.Publish(SecurityEventType.ExpiredCredentialAttempt, SecurityEventSeverity.Warning, user.Role.ToString());
+            _events.Publish(SecurityEventType.TemporaryUserExpired, SecurityEventSeverity.Warning, user.Role.ToString());
         }
         return expired;
     }

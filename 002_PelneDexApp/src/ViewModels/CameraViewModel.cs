@@ -232,7 +232,7 @@ public sealed partial class CameraViewModel : CommunityToolkit.Mvvm.ComponentMod
     {
         CameraOpenResult.PermissionDenied => _localizer["CameraPage.PermissionDenied"],
         CameraOpenResult.Busy => _localizer["CameraPage.Busy"],
-        CameraOpenResult.NoDevice => _localizer["CameraPage.NoDevices"],
+        CameraOpenResult.NotFound => _localizer["CameraPage.NoDevices"],
         _ => _localizer["CameraPage.OpenFailed"]
     };
 

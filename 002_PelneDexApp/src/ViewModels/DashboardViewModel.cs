@@ -274,7 +274,7 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     private string BuildCountdown(MonitoringSnapshot snapshot)
     {
-        if (snapshot.State != SecurityState.UnprotectedAbsent
+        if (snapshot.State != SecurityState.PresenceGracePeriod
             || snapshot.Evidence.NoFaceSince is not { } since)
         {
             return string.Empty;

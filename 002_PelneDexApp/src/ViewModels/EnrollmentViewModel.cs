@@ -85,9 +85,9 @@ public sealed partial class EnrollmentViewModel : ObservableObject, IDisposable
         // Only one owner is offered: the owner role stays available while none exists, or when
         // editing the person who already holds it.
         bool ownerExists = _users.CountOwners(false) > 0;
-        bool allowOwner = !ownerExists || existing?.Role == UserRole.OWNER;
+        bool allowOwner = !ownerExists || existing?.Role == UserRole.Owner;
         Roles = [.. Enum.GetValues<UserRole>()
-            .Where(role => role != UserRole.OWNER || allowOwner)
+            .Where(role => role != UserRole.Owner || allowOwner)
             .Select(role => new UserRoleOption(role, _presenter.Role(role)))];
         OnPropertyChanged(nameof(Roles));
         if (existing is not null)
@@ -100,7 +100,7 @@ public sealed partial class EnrollmentViewModel : ObservableObject, IDisposable
         {
             // A new person defaults to owner only while no owner exists, so the first enrollment
             // sets up the owner.
-            Role = allowOwner ? UserRole.OWNER : UserRole.OPERATOR;
+            Role = allowOwner ? UserRole.Owner : UserRole.TrustedUser;
         }
         OnPropertyChanged(nameof(SelectedRole));
         Instruction = _presenter.EnrollmentStep(EnrollmentStep.LookStraightAhead);
@@ -109,7 +109,7 @@ public sealed partial class EnrollmentViewModel : ObservableObject, IDisposable
 
     partial void OnRoleChanged(UserRole value)
     {
-        IsTemporary = value == UserRole.GUEST;
+        IsTemporary = value == UserRole.TemporaryUser;
         OnPropertyChanged(nameof(SelectedRole));
     }
 

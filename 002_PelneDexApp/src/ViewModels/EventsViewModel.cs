@@ -78,7 +78,7 @@ public sealed partial class EventsViewModel : ObservableObject
         _loaded.Clear();
         // At most PageSize (500) events are held, so filters and the count only ever cover this
         // loaded set and never the full store.
-        _loaded.AddRange(_repository.Query(new SecurityEventQuery(PageSize: PageSize)));
+        _loaded.AddRange(_repository.Query(new SecurityEventQuery(Limit: PageSize)));
         ApplyFilter();
     }
 

@@ -103,7 +103,7 @@ public sealed partial class SecurityViewModel : ObservableObject
     [RelayCommand]
     private void Save()
     {
-        if (!_gate.Demand(ProtectedAction.ChangeSecurity))
+        if (!_gate.Demand(ProtectedAction.ChangeSecuritySettings))
         {
             // A refused confirmation throws away the unsaved edits by reloading from the stored
             // configuration.

@@ -9,6 +9,7 @@ using PelneDex.Core.Storage;
 using PelneDex.App.Views;
 using PelneDex.Core.Configuration;
 using PelneDex.Core.Security;
+using PelneDex.Core.Security.OwnerGuard;
 using PelneDex.Infrastructure;
 
 namespace PelneDex.App.ViewModels;
@@ -55,7 +56,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     {
         // A refused owner check reloads stored values, so unsaved edits on screen never look as if
         // they had been kept.
-        if (!_gate.Demand(OwnerGuard.ProtectedAction.ChangeSettings))
+        if (!_gate.Demand(ProtectedAction.ChangeSystemSettings))
         {
             Load();
             return;
@@ -92,7 +93,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private void ClearEvents()
     {
-        if (!_gate.Demand(OwnerGuard.ProtectedAction.ChangeSettings))
+        if (!_gate.Demand(ProtectedAction.ChangeSystemSettings))
         {
             return;
         }

@@ -176,7 +176,7 @@ public sealed partial class UsersViewModel : ObservableObject
 
     private void ReportFailure(UserOperationResult result)
     {
-        if (result == UserOperationResult.Success)
+        if (result == UserOperationResult.Succeeded)
         {
             return;
         }

@@ -76,7 +76,7 @@ public partial class OwnerGateWindow : Window
         // camera but the device is actually absent, accept a passphrase when one is set.
         _mode = _verification.CameraConfigured || !CanFallBackToPassphrase()
             ? _guard.EffectiveMode
-            : OwnerVerificationMode.PassphraseOrFace;
+            : OwnerVerificationMode.PassphraseOnly;
         // Guards the case the first expression cannot reach: the camera is configured, so the
         // effective mode stayed face-based, but this check runs against the same flags, so it only
         // changes anything if CameraConfigured changed in between.
@@ -84,13 +84,13 @@ public partial class OwnerGateWindow : Window
             && !_verification.CameraConfigured
             && CanFallBackToPassphrase())
         {
-            _mode = OwnerVerificationMode.PassphraseOrFace;
+            _mode = OwnerVerificationMode.PassphraseOnly;
         }
 
-        // FaceAndPassphrase sets both flags; PassphraseOrFace asks only for the passphrase here,
+        // FaceAndPassphrase sets both flags; PassphraseOnly asks only for the passphrase here,
         // so no face loop runs in that mode.
         _needFace = _mode is OwnerVerificationMode.FaceAndPassphrase or OwnerVerificationMode.FaceOnly;
-        _needPassphrase = _mode is OwnerVerificationMode.FaceAndPassphrase or OwnerVerificationMode.PassphraseOrFace;
+        _needPassphrase = _mode is OwnerVerificationMode.FaceAndPassphrase or OwnerVerificationMode.PassphraseOnly;
 
         PreviewCard.Visibility = _needFace ? Visibility.Visible : Visibility.Collapsed;
         PassphrasePanel.Visibility = _needPassphrase ? Visibility.Visible : Visibility.Collapsed;
@@ -240,10 +240,10 @@ public partial class OwnerGateWindow : Window
             return;
         }
 
-        // Switching to PassphraseOrFace means OnConfirm accepts the passphrase alone from here on.
+        // Switching to PassphraseOnly means OnConfirm accepts the passphrase alone from here on.
         if (CanFallBackToPassphrase())
         {
-            _mode = OwnerVerificationMode.PassphraseOrFace;
+            _mode = OwnerVerificationMode.PassphraseOnly;
             _needFace = false;
             _needPassphrase = true;
             PreviewCard.Visibility = Visibility.Collapsed;
@@ -282,7 +282,7 @@ public partial class OwnerGateWindow : Window
                     ShowError(_localizer["OwnerGate.NeedFace"]);
                 }
                 break;
-            case OwnerVerificationMode.PassphraseOrFace:
+            case OwnerVerificationMode.PassphraseOnly:
                 TryPassphrase();
                 break;
             // The face must already be verified before a passphrase is even checked, so a wrong

@@ -121,27 +121,27 @@ public partial class StatusNotchWindow : Window
 
         return state switch
         {
-            SecurityState.Unlocked => (
+            SecurityState.Protected => (
                 recognizedUserId is { } id && _directory.Find(id) is { } user
                     ? user.DisplayName
                     : _localizer["Notch.Recognized"],
                 green),
 
-            SecurityState.Unknown => (_localizer["Notch.Unknown"], red),
+            SecurityState.UnknownPersonDetected => (_localizer["Notch.Unknown"], red),
 
-            SecurityState.Suspicious => (_localizer["Notch.Spoof"], red),
+            SecurityState.SpoofSuspected => (_localizer["Notch.Spoof"], red),
 
-            SecurityState.LookingForUser => (_localizer["Notch.Waiting"], amber),
+            SecurityState.PresenceGracePeriod => (_localizer["Notch.Waiting"], amber),
 
-            SecurityState.CheckingCamera => (_localizer["Notch.Checking"], amber),
+            SecurityState.RecognitionUncertain => (_localizer["Notch.Checking"], amber),
 
-            SecurityState.Starting or SecurityState.RepairingHealth => (_localizer["Notch.Starting"], amber),
+            SecurityState.StartingMonitoring or SecurityState.RecoveringAfterUnlock => (_localizer["Notch.Starting"], amber),
 
-            SecurityState.Unavailable => (_localizer["Notch.NoCamera"], amber),
+            SecurityState.CameraUnavailable => (_localizer["Notch.NoCamera"], amber),
 
-            SecurityState.Locked or SecurityState.CoverVerificationRequired => (_localizer["Notch.Locked"], muted),
+            SecurityState.WorkstationLocked or SecurityState.LockRequested => (_localizer["Notch.Locked"], muted),
 
-            SecurityState.OwnerOverride => (_localizer["Notch.Suspended"], muted),
+            SecurityState.Suspended => (_localizer["Notch.Suspended"], muted),
 
             SecurityState.Error => (_localizer["Notch.Error"], red),
 

@@ -3,6 +3,7 @@ using PelneDex.App.Localization;
 using PelneDex.App.Services;
 using PelneDex.App.ViewModels;
 using PelneDex.Core.Security;
+using PelneDex.Core.Security.OwnerGuard;
 using Forms = System.Windows.Forms;
 
 namespace PelneDex.App.Views;
@@ -160,7 +161,7 @@ public sealed class TrayController : IDisposable
     {
         if (_monitoring.IsRunning)
         {
-            if (!_gate.Demand(OwnerGuard.ProtectedAction.StopProtection))
+            if (!_gate.Demand(ProtectedAction.StopProtection))
             {
                 UpdateMenu();
                 return;
@@ -195,7 +196,7 @@ public sealed class TrayController : IDisposable
             // shown only when the gate was not already active.
             bool wasAlreadyActive = _gate.IsActive;
 
-            if (!_gate.Demand(OwnerGuard.ProtectedAction.ExitApplication))
+            if (!_gate.Demand(ProtectedAction.ExitApplication))
             {
                 return;
             }

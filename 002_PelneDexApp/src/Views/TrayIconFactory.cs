@@ -18,18 +18,18 @@ public static class TrayIconFactory
     private static readonly Lock Gate = new();
 
     /// <summary>
-    /// States not listed here, such as OwnerOverride and CoverVerificationRequired, show as
+    /// States not listed here, such as Suspended and LockRequested, show as
     /// Inactive with no badge.
     /// </summary>
     public static TrayIndicator IndicatorFor(SecurityState state) => state switch
     {
-        SecurityState.Unlocked => TrayIndicator.Protected,
+        SecurityState.Protected => TrayIndicator.Protected,
 
-        SecurityState.LookingForUser or SecurityState.CheckingCamera
-            or SecurityState.Starting or SecurityState.RepairingHealth => TrayIndicator.Attention,
+        SecurityState.PresenceGracePeriod or SecurityState.RecognitionUncertain
+            or SecurityState.StartingMonitoring or SecurityState.RecoveringAfterUnlock => TrayIndicator.Attention,
 
-        SecurityState.Unknown or SecurityState.Suspicious or SecurityState.Unavailable
-            or SecurityState.Locked or SecurityState.Error => TrayIndicator.Threat,
+        SecurityState.UnknownPersonDetected or SecurityState.SpoofSuspected or SecurityState.CameraUnavailable
+            or SecurityState.WorkstationLocked or SecurityState.Error => TrayIndicator.Threat,
 
         _ => TrayIndicator.Inactive,
     };
