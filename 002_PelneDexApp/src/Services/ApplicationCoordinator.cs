@@ -119,6 +119,11 @@ public sealed class ApplicationCoordinator : IDisposable
         _monitoring.Start();
         // The flag is persisted only after monitoring starts, so a refused start leaves the stored
         // state unchanged.
+        if (!_monitoring.IsRunning)
+        {
+            return false;
+        }
+
         _configuration.Update(current => current with { MonitoringEnabled = true });
         return true;
     }
