@@ -101,8 +101,8 @@ public sealed class ApplicationCoordinator : IDisposable
         else if (_configuration.Current.MonitoringEnabled)
         {
             _configuration.Update(current => current with { MonitoringEnabled = false });
-            _events.Publish(SecurityEventType.ProtectionFailedClosed,
-                            SecurityEventSeverity.Error, _health.Issues.ToString());
+            _events.Publish(SecurityEventType.ProtectionDisabled,
+                            SecurityEventSeverity.Critical, _health.Issues.ToString());
         }
     }
 
@@ -119,6 +119,11 @@ public sealed class ApplicationCoordinator : IDisposable
         _monitoring.Start();
         // The flag is persisted only after monitoring starts, so a refused start leaves the stored
         // state unchanged.
+        if (!_monitoring.IsRunning)
+        {
+            return false;
+        }
+
         _configuration.Update(current => current with { MonitoringEnabled = true });
         return true;
     }
