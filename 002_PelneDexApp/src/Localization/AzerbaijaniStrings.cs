@@ -208,6 +208,7 @@ public static class AzerbaijaniStrings
         ["Events.FilterSeverity"] = "Əhəmiyyət",
         ["Events.FilterType"] = "Hadisə növü",
         ["Events.FilterAll"] = "Hamısı",
+        ["Events.ClearFilters"] = "Filtrləri təmizlə",
         ["Events.ConfirmTitle"] = "Hadisə tarixçəsini silmək?",
         ["Events.ConfirmMessage"] =
             "Bütün saxlanılmış hadisə qeydləri silinəcək. Bu əməliyyatı geri qaytarmaq mümkün deyil.",
@@ -376,6 +377,7 @@ public static class AzerbaijaniStrings
         // ----- About -------------------------------------------------------
         ["About.Version"] = "Versiya",
         ["About.Stage"] = "İnkişaf buraxılışı",
+        ["About.IntegrityVerified"] = "Tanıma modelləri yoxlanışdan keçib.",
         ["About.Models"] = "İstifadə olunan modellər",
         ["About.ModelComponent"] = "Komponent",
         ["About.ModelName"] = "Model",
