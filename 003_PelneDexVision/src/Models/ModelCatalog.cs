@@ -52,9 +52,10 @@ public sealed class ModelCatalog
             if (node is not JsonObject model)
                 return new(ModelIntegrityStatus.ManifestInvalid, [ManifestFileName]);
 
-            // A missing or non-string text field throws JsonException from here, which this method
-            // does not catch.
-            var descriptor = ReadDescriptor(model);
+            // A missing or non-string text field, such as the digest, rejects the whole manifest.
+            ModelDescriptor descriptor;
+            try { descriptor = ReadDescriptor(model); }
+            catch (JsonException) { return new(ModelIntegrityStatus.ManifestInvalid, [ManifestFileName]); }
             var path = Path.Combine(_directory, descriptor.FileName);
             if (!File.Exists(path))
             {

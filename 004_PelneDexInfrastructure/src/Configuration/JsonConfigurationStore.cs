@@ -111,6 +111,9 @@ public sealed class JsonConfigurationStore : IConfigurationStore
             CameraDisplayName = Text(root, "cameraDisplayName"),
             MonitoringEnabled = Bool(root, "monitoringEnabled", false),
             StartWithWindows = Bool(root, "startWithWindows", false),
+            GestureGraceEnabled = Bool(root, "gestureGraceEnabled", true),
+            GestureMaxGraceMinutes = Int(root, "gestureMaxGraceMinutes", 15),
+            StatusNotchEnabled = Bool(root, "statusNotchEnabled", true),
             Profile = profile,
             Policy = new SecurityPolicy
             {
@@ -180,6 +183,9 @@ public sealed class JsonConfigurationStore : IConfigurationStore
         ["cameraDisplayName"] = configuration.CameraDisplayName,
         ["monitoringEnabled"] = configuration.MonitoringEnabled,
         ["startWithWindows"] = configuration.StartWithWindows,
+        ["gestureGraceEnabled"] = configuration.GestureGraceEnabled,
+        ["gestureMaxGraceMinutes"] = configuration.GestureMaxGraceMinutes,
+        ["statusNotchEnabled"] = configuration.StatusNotchEnabled,
         ["profile"] = configuration.Profile.ToString(),
         ["policy"] = new JsonObject
         {
