@@ -2,6 +2,7 @@ using OpenCvSharp;
 using PelneDex.App.Services;
 using PelneDex.Core.Events;
 using PelneDex.Core.Security;
+using PelneDex.Core.Storage;
 using PelneDex.Core.Vision;
 using PelneDex.Tests.Support;
 using PelneDex.Windows.Cameras;
@@ -60,6 +61,10 @@ public sealed class MonitoringServiceTests : IDisposable
         Assert.Equal(SecurityState.StartingMonitoring, _monitoring.State);
         _host.Show(TinyModels.FaceFrame());
         AppHost.Until(() => _monitoring.State == SecurityState.Protected, "the returning owner is recognised");
+
+        _host.Get<ApplicationCoordinator>().StopProtection();
+        Assert.Equal((false, SecurityState.ProtectionDisabled), (_monitoring.IsRunning, _monitoring.State));
+        Assert.False(_host.Get<IConfigurationStore>().Load().Configuration.MonitoringEnabled);
     }
 
     [Fact]
