@@ -55,7 +55,13 @@ public partial class OwnerGateWindow : Window
         {
             Interval = TimeSpan.FromSeconds(1)
         };
-        _lockoutTimer.Tick += (_, _) => RefreshLockout();
+        _lockoutTimer.Tick += (_, _) =>
+        {
+            if (!RefreshLockout())
+            {
+                StartFaceCheck();
+            }
+        };
         MouseLeftButtonDown += (_, e) =>
         {
             if (e.ButtonState == MouseButtonState.Pressed)
@@ -99,15 +105,21 @@ public partial class OwnerGateWindow : Window
             PassphraseBox.Focus();
         }
 
-        // While locked out, the face loop is not started at all; the timer re-enables the controls
-        // once the lockout ends, but it does not start the face loop.
+        // While locked out, the face loop is not started yet; the timer re-enables the controls
+        // and starts the face check once the lockout ends.
         if (RefreshLockout())
         {
             _lockoutTimer.Start();
             return;
         }
 
-        if (_needFace)
+        StartFaceCheck();
+    }
+
+    /// <summary>Starts the face check when the mode needs the face and it is not yet verified.</summary>
+    private void StartFaceCheck()
+    {
+        if (_needFace && !_faceVerified)
         {
             FaceStatusText.Text = _localizer["OwnerGate.FaceSearching"];
             StartFaceLoop();
