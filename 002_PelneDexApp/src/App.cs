@@ -110,11 +110,12 @@ public partial class App : Application
         paths.EnsureCreated();
 
         ServiceCollection services = new();
+        FileLoggerProvider fileLog = new(paths.LogDirectory);
 
         services.AddLogging(builder =>
         {
             builder.SetMinimumLevel(LogLevel.Information);
-            builder.AddProvider(new FileLoggerProvider(paths.LogDirectory));
+            builder.AddProvider(fileLog);
         });
 
         services.AddSingleton(TimeProvider.System);
@@ -192,6 +193,11 @@ public partial class App : Application
         services.AddTransient<EnrollmentWindow>();
         services.AddTransient<EnrollmentViewModel>();
 
-        return services.BuildServiceProvider();
+        ServiceProvider provider = services.BuildServiceProvider();
+        // Load raises Changed at start and each save raises it again, so the stored diagnostics
+        // setting applies from the start and a change takes effect without a restart.
+        provider.GetRequiredService<ConfigurationService>().Changed += (_, configuration) =>
+            fileLog.MinimumLevel = configuration.Logging.DiagnosticsEnabled ? LogLevel.Information : LogLevel.Warning;
+        return provider;
     }
 }

@@ -21,7 +21,7 @@ public sealed class FaceQualityEvaluator
             issues |= FaceQualityIssue.LowDetectionConfidence;
 
         // Size score reaches 1 at twice the minimum width: with a minimum of 80 pixels, a 120
-        // pixel face scores 0.75, while anything under 80 is also flagged FaceTooSmall.
+        // pixel face scores 0.75, while anything under 80 is also flagged TooSmall.
         var sizeScore = Math.Clamp(detection.Region.Width / (thresholds.MinimumFaceWidthPixels * 2.0), 0, 1);
         if (detection.Region.Width < thresholds.MinimumFaceWidthPixels)
             issues |= FaceQualityIssue.TooSmall;

@@ -27,7 +27,7 @@ public sealed class JsonConfigurationStore : IConfigurationStore
         if (!File.Exists(_paths.ConfigurationPath))
         {
             // A missing file is replaced on disk by defaults, so the next load reports Loaded
-            // rather than Missing.
+            // rather than Created.
             var defaults = AppConfiguration.Default;
             Save(defaults);
             return new ConfigurationLoadResult(defaults, ConfigurationLoadStatus.Created, Array.Empty<ValidationIssue>());

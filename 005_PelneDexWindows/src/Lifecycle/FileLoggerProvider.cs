@@ -12,6 +12,9 @@ public sealed class FileLoggerProvider(string directory) : ILoggerProvider
 {
     private readonly Lock _gate = new();
 
+    /// <summary>The lowest level written; the App lowers it to Information while diagnostics are on.</summary>
+    public LogLevel MinimumLevel { get; set; } = LogLevel.Warning;
+
     public ILogger CreateLogger(string categoryName) => new FileLogger(this, categoryName);
 
     public void Dispose()
@@ -32,7 +35,7 @@ public sealed class FileLoggerProvider(string directory) : ILoggerProvider
     {
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
 
-        public bool IsEnabled(LogLevel logLevel) => logLevel != LogLevel.None;
+        public bool IsEnabled(LogLevel logLevel) => logLevel >= provider.MinimumLevel && logLevel != LogLevel.None;
 
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
             Func<TState, Exception?, string> formatter)
