@@ -87,7 +87,7 @@ public sealed record AppConfiguration : IValidatable
         {
             // Any version below the current one, including zero or a negative value, is reported
             // with the minimum accepted version.
-            issues.Add(new ValidationIssue(nameof(SchemaVersion), ValidationIssueKind.BelowMinimum, "1"));
+            issues.Add(new ValidationIssue(nameof(SchemaVersion), ValidationIssueKind.BelowMinimum, CurrentSchemaVersion.ToString()));
         }
         else if (SchemaVersion > CurrentSchemaVersion)
         {

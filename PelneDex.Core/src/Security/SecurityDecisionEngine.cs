@@ -217,11 +217,11 @@ public sealed class SecurityDecisionEngine
         // privacy mode, or more than one authorised face when that is not allowed all count as an
         // unknown presence. An unknown face beside an authorised one outside strict mode falls
         // through and is treated as authorised.
-        var hasConflictingKnown = (classification.Unknown > 0 && classification.Authorized == 0)
+        var countsAsUnknown = (classification.Unknown > 0 && classification.Authorized == 0)
             || (classification.Unknown > 0 && classification.Authorized > 0 && _policy.StrictPrivacyMode)
             || (classification.Authorized > 1 && !_policy.AllowMultipleAuthorizedUsers);
 
-        if (hasConflictingKnown)
+        if (countsAsUnknown)
         {
             var reason = classification.Unknown > 0 && classification.Authorized == 0
                 ? SecurityReason.UnknownPersonConfirmed
@@ -399,11 +399,11 @@ public sealed class SecurityDecisionEngine
         // A lock follows either the full count of unknown frames in a row, or at least two frames
         // spread over the confirmation window. With a count of 5 and a 3 s window, two unknown
         // frames 3 s apart are enough.
-        var shortConfirmation = _consecutiveUnknown >= _policy.UnknownConfirmationCount
+        var unknownConfirmed = _consecutiveUnknown >= _policy.UnknownConfirmationCount
             || (_consecutiveUnknown >= 2
                 && now - _unknownSince.Value >= _policy.UnknownConfirmationWindow);
 
-        if (shortConfirmation)
+        if (unknownConfirmed)
         {
             return RequestLock(confirmedReason, now);
         }
