@@ -4,14 +4,13 @@ namespace PelneDex.Core.Security;
 /// <remarks>
 /// <para>
 /// <see cref="Balanced"/> and <see cref="Strict"/> have fixed values that
-/// come from <c>SecurityPolicy.Balanced()</c> and <c>Strict()</c>. A profile
+/// come from <c>SecurityPolicy.Balanced</c> and <c>Strict</c>. A profile
 /// is a named shortcut, not a separate execution path: the engine runs on
 /// the expanded policy and never dispatches on this enum.
 /// </para>
 /// <para>
 /// <see cref="Custom"/> is the named carrier for a policy that does not
-/// match either preset. The UI never passes it to PolicyCatalog directly ,
-/// it saves the raw policy on its own <c>SecurityCustom</c> record so the
+/// match either preset. The stored policy is then kept as it is, so the
 /// two presets stay untouched between uses.
 /// </para>
 /// </remarks>

@@ -31,22 +31,22 @@ public enum SecurityReason
 
     /// <summary>No identity confirmed and the camera saw one or more faces.</summary>
     UnknownPersonSuspected = 6,
-    /// <summary>An uncertainty fault cleared without the owner coming back: someone else in the room.</summary>
+    /// <summary>Unknown presence held for the confirmation count or window: someone else in the room.</summary>
     UnknownPersonConfirmed = 7,
 
     /// <summary>More than one face in frame, a measured intrusion indicator.</summary>
     PrivacyBreach = 8,
     /// <summary>A spoof was seen while the owner is not confirmed present.</summary>
     SpoofSuspected = 9,
-    /// <summary>A spoof-class fault cleared without the owner coming back: presentation attack confirmed.</summary>
+    /// <summary>Spoof frames in a row reached the confirmation count: presentation attack confirmed.</summary>
     SpoofConfirmed = 10,
 
-    /// <summary>Below-floor or below-gate similarity while the owner is gone.</summary>
+    /// <summary>Faces were seen, but none was usable, live enough or confidently matched.</summary>
     RecognitionUncertain = 11,
     /// <summary>Uncertainty outlasted its window without resolving.</summary>
     RecognitionUncertaintyTimeout = 12,
 
-    /// <summary>A temporary user's expiry window lapsed without a fresh capture.</summary>
+    /// <summary>No fresh authorized frame arrived within the authorization lifetime.</summary>
     AuthorizationExpired = 13,
 
     /// <summary>The camera reported a hardware-level outage.</summary>

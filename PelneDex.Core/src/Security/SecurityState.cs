@@ -7,8 +7,8 @@ namespace PelneDex.Core.Security;
 /// engine keep a lock in place after the intruder has left, or refuse to
 /// unlock when a second face appears in frame.
 ///
-/// The ordering carries no meaning: it is stabilized for archives, for the
-/// tray, and for the transition war room. A new state is appended.
+/// The ordering carries no meaning: it is stabilized for archives and for the
+/// tray. A new state is appended.
 /// </remarks>
 public enum SecurityState
 {
@@ -25,8 +25,8 @@ public enum SecurityState
     Protected = 3,
 
     /// <summary>
-    /// A confirmed absence is inside its configured grace window. A short
-    /// glance away as a phone rings is the commonly taken cup of coffee.
+    /// A confirmed absence is inside its configured grace window, so a short
+    /// glance away as a phone rings does not lock.
     /// </summary>
     PresenceGracePeriod = 4,
 
@@ -38,13 +38,12 @@ public enum SecurityState
     /// </summary>
     RecognitionUncertain = 5,
 
-    /// <summary>Someone other than the owner has been at the workstation past its escalation window.</summary>
+    /// <summary>Someone other than the owner is at the workstation, not yet confirmed; confirmation requests a lock.</summary>
     UnknownPersonDetected = 6,
 
     /// <summary>
-    /// A spoof indicator is active. Never escalates toward a lock: locking a
-    /// workstation in response to a photograph would hand an attacker a
-    /// denial-of-service.
+    /// A spoof indicator is active. Spoof frames in a row up to the policy's
+    /// SpoofConfirmationCount request a lock.
     /// </summary>
     SpoofSuspected = 7,
 

@@ -170,7 +170,7 @@ public sealed record SecurityPolicy : IValidatable
         }
 }
 
-/// <summary>Decision emitted by the session controller.</summary>
+/// <summary>Decision emitted by the SecurityDecisionEngine.</summary>
 public sealed record SecurityDecision(
     SecurityState State,
     SecurityAction Action,

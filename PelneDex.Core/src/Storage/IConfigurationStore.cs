@@ -16,8 +16,7 @@ public interface IConfigurationStore
 
     /// <summary>
     /// Writes the configuration durably: to a sibling file, then an atomic
-    /// rename over the live one, keeping the previous file as the known-good
-    /// copy.
+    /// rename over the live one.
     /// </summary>
     void Save(AppConfiguration configuration);
 }

@@ -2,8 +2,8 @@ namespace PelneDex.Core.Storage;
 
 /// <summary>
 /// Protects sensitive payloads at rest so an embedding is not readable as
-/// plaintext on disk. The Windows data-protection API supplies the strongest
-/// implementation later; other platforms can register an equivalent.
+/// plaintext on disk. Implemented with AES-GCM under a master key that an
+/// IKeyProtector keeps; other platforms can register an equivalent.
 /// </summary>
 /// <remarks>
 /// Abstracted so the storage layer stays portable rather than coupling to

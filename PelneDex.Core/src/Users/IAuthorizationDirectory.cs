@@ -1,11 +1,11 @@
 namespace PelneDex.Core.Users;
 
 /// <summary>
-/// Read view of the roster that liveness evaluation may consult.
+/// Read view of the roster that the security decision engine consults.
 /// </summary>
 /// <remarks>
-/// Narrower than <c>IAuthorizedUserRepository</c> on purpose: Vision owns
-/// evaluation and must not gain a path toward the storage layer just to learn
+/// Narrower than <c>IAuthorizedUserRepository</c> on purpose: the engine
+/// must not gain a path toward the storage layer just to learn
 /// whether a qualifying result names an enabled, currently valid identity.
 /// </remarks>
 public interface IAuthorizationDirectory
