@@ -7,7 +7,7 @@ using PelneDex.Core.Configuration;
 /// </summary>
 public sealed record SecurityEvent(
     long Id,
-    System.DateTimeOffset Timestamp,
+    DateTimeOffset Timestamp,
     SecurityEventType Type,
     SecurityEventSeverity Severity,
     string? Context = null);
