@@ -46,8 +46,8 @@ public static class BiometricTemplateSerializer
         using var stream = new MemoryStream(payload.ToArray(), false);
         using var reader = new BinaryReader(stream);
         var version = reader.ReadInt32();
-        // Only version 1 is accepted.
-        if (version is < 1 or > 1)
+        // Only the current schema version is accepted.
+        if (version != BiometricTemplate.CurrentSchemaVersion)
         {
             throw new InvalidDataException("schemaVersion");
         }

@@ -21,7 +21,7 @@ public sealed class JsonConfigurationStore : IConfigurationStore
         _paths = paths;
     }
 
-    /// <summary>Loads, validates, and if needed simplifies persisted configuration.</summary>
+    /// <summary>Loads, validates, and if needed repairs persisted configuration.</summary>
     public ConfigurationLoadResult Load()
     {
         if (!File.Exists(_paths.ConfigurationPath))
@@ -106,7 +106,7 @@ public sealed class JsonConfigurationStore : IConfigurationStore
 
         return new AppConfiguration
         {
-            SchemaVersion = Int(root, "schemaVersion", 1),
+            SchemaVersion = Int(root, "schemaVersion", AppConfiguration.CurrentSchemaVersion),
             CameraDeviceId = Text(root, "cameraDeviceId"),
             CameraDisplayName = Text(root, "cameraDisplayName"),
             MonitoringEnabled = Bool(root, "monitoringEnabled", false),
