@@ -91,24 +91,24 @@ public sealed class FingerCountEstimator : IDisposable
         var totalPadY = PalmInputSize - resizedHeight;
         // Only the left pad is halved here. The vertical total is halved on the next line instead,
         // so both values become top/left offsets for the pasted image.
-        var totalPadX = (PalmInputSize - resizedWidth) / 2;
+        var padLeft = (PalmInputSize - resizedWidth) / 2;
         var padTop = totalPadY / 2;
         // Pads are converted back to source pixels so decoded coordinates can subtract them after
         // scaling by sourceSize. A 640x480 frame has padTop 24, which gives padY 80 and padX 0.
-        var padX = (int)(totalPadX / scale);
+        var padX = (int)(padLeft / scale);
         var padY = (int)(padTop / scale);
         using var resized = new Mat();
         using var letterbox = new Mat(new Size(PalmInputSize, PalmInputSize), MatType.CV_8UC3, Scalar.Black);
         Cv2.Resize(bgr, resized, new Size(resizedWidth, resizedHeight), interpolation: InterpolationFlags.Linear);
-        using (var roi = new Mat(letterbox, new Rect(totalPadX, padTop, resizedWidth, resizedHeight)))
+        using (var roi = new Mat(letterbox, new Rect(padLeft, padTop, resizedWidth, resizedHeight)))
             resized.CopyTo(roi);
         FillNhwcRgb(letterbox, _palmInput!);
         using var outputs = _palmSession!.Run(_palmInputs!);
-        var credentials = GetOutput(outputs, "Identity");
+        var regressors = GetOutput(outputs, "Identity");
         var scores = GetOutput(outputs, "Identity_1");
         // Each anchor carries 18 values: box centre x/y, width and height, then seven (x, y) palm
         // keypoints. All are in 192-pixel input units relative to the anchor.
-        if (credentials.Length < AnchorCount * 18 || scores.Length < AnchorCount) return [];
+        if (regressors.Length < AnchorCount * 18 || scores.Length < AnchorCount) return [];
         var sourceSize = Math.Max(bgr.Cols, bgr.Rows);
         var candidates = new List<PalmDetection>();
         for (var anchorIndex = 0; anchorIndex < AnchorCount; anchorIndex++)
@@ -120,10 +120,10 @@ public sealed class FingerCountEstimator : IDisposable
             // The offset is in input pixels, so dividing by 192 and adding the normalized anchor
             // gives a 0..1 position in the square letterbox. Multiplying by the longer source side
             // maps it back to frame pixels, less the padding.
-            var centerX = ((credentials[offset] / PalmInputSize) + anchor.X) * sourceSize - padX;
-            var centerY = ((credentials[offset + 1] / PalmInputSize) + anchor.Y) * sourceSize - padY;
-            var width = credentials[offset + 2] / PalmInputSize * sourceSize;
-            var height = credentials[offset + 3] / PalmInputSize * sourceSize;
+            var centerX = ((regressors[offset] / PalmInputSize) + anchor.X) * sourceSize - padX;
+            var centerY = ((regressors[offset + 1] / PalmInputSize) + anchor.Y) * sourceSize - padY;
+            var width = regressors[offset + 2] / PalmInputSize * sourceSize;
+            var height = regressors[offset + 3] / PalmInputSize * sourceSize;
             var box = new BoxF(centerX - width / 2, centerY - height / 2, centerX + width / 2, centerY + height / 2);
             // Boxes of one pixel or less are dropped, which also discards degenerate or inverted
             // predictions.
@@ -133,8 +133,8 @@ public sealed class FingerCountEstimator : IDisposable
             {
                 var rawOffset = offset + 4 + point * 2;
                 landmarks[point] = new Point2f(
-                    (credentials[rawOffset] / PalmInputSize + anchor.X) * sourceSize - padX,
-                    (credentials[rawOffset + 1] / PalmInputSize + anchor.Y) * sourceSize - padY);
+                    (regressors[rawOffset] / PalmInputSize + anchor.X) * sourceSize - padX,
+                    (regressors[rawOffset + 1] / PalmInputSize + anchor.Y) * sourceSize - padY);
             }
             candidates.Add(new PalmDetection(box, landmarks, score));
         }
@@ -240,7 +240,7 @@ public sealed class FingerCountEstimator : IDisposable
             var knuckle = landmarks[fingerBase + 1];
             var middle = landmarks[fingerBase + 2];
             var tip = landmarks[fingerBase + 3];
-            var tipDistance = Distance(wrist, knuckle);
+            var knuckleDistance = Distance(wrist, knuckle);
             var fingerLength = Distance(wrist, tip);
             var proximalVector = knuckle - proximal;
             var distalVector = tip - knuckle;
@@ -248,7 +248,7 @@ public sealed class FingerCountEstimator : IDisposable
             var middleVectorB = tip - middle;
             // Extended means the tip lies at least 8% farther from the wrist than the next joint
             // does. A curled finger folds its tip back toward the palm.
-            var radial = fingerLength > tipDistance * 1.08;
+            var radial = fingerLength > knuckleDistance * 1.08;
             // This is the same as a cosine above 0.35 between the proximal and distal segments,
             // which is about 70 degrees, written without division.
             var aligned = Dot(proximalVector, distalVector) > Length(proximalVector) * Length(distalVector) * 0.35;

@@ -1,4 +1,4 @@
 namespace PelneDex.Vision.Gestures;
 
-/// <summary>Result of counting raised fingers on the largest hand.</summary>
+/// <summary>Result of counting raised fingers over all detected hands.</summary>
 public sealed record FingerCountResult(bool HandDetected, int FingerCount, int HandCount);
