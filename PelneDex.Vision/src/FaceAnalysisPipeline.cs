@@ -58,24 +58,24 @@ public sealed class FaceAnalysisPipeline(
         if (detections.Count is 0) return [];
 
         var faces = new List<AnalyzedFace>(detections.Count);
-        foreach (var head in detections)
+        foreach (var detection in detections)
         {
             // A face that cannot be aligned skips the quality check and is reported as
             // FaceCropUnusable.
-            if (!aligner.TryAlign(bgrFrame, head.Landmarks, _alignedFace))
+            if (!aligner.TryAlign(bgrFrame, detection.Landmarks, _alignedFace))
             {
-                faces.Add(new AnalyzedFace(head.Region, head.Landmarks, head.Score,
+                faces.Add(new AnalyzedFace(detection.Region, detection.Landmarks, detection.Score,
                     FaceQuality.Unusable(FaceQualityIssue.FaceCropUnusable),
                     LivenessAssessment.Unavailable, default, null));
                 continue;
             }
 
             var quality = qualityEvaluator.Evaluate(
-                head, _alignedFace, bgrFrame.Width, bgrFrame.Height,
+                detection, _alignedFace, bgrFrame.Width, bgrFrame.Height,
                 options.QualityThresholds, options.Thresholds.DetectionScore);
             if (!quality.IsUsable)
             {
-                faces.Add(new AnalyzedFace(head.Region, head.Landmarks, head.Score, quality,
+                faces.Add(new AnalyzedFace(detection.Region, detection.Landmarks, detection.Score, quality,
                     LivenessAssessment.Unavailable, default, null));
                 continue;
             }
@@ -86,7 +86,7 @@ public sealed class FaceAnalysisPipeline(
             var liveness = LivenessAssessment.Unavailable;
             if (options.EvaluateLiveness)
             {
-                probabilities = livenessAnalyzer.Analyze(bgrFrame, head.Region);
+                probabilities = livenessAnalyzer.Analyze(bgrFrame, detection.Region);
                 liveness = new LivenessAssessment(
                     options.Thresholds.ClassifyLiveness(probabilities.Live),
                     probabilities.Live);
@@ -101,7 +101,7 @@ public sealed class FaceAnalysisPipeline(
                 // shared crop.
                 embedding = GenerateEmbedding();
             }
-            faces.Add(new AnalyzedFace(head.Region, head.Landmarks, head.Score, quality, liveness, probabilities, embedding));
+            faces.Add(new AnalyzedFace(detection.Region, detection.Landmarks, detection.Score, quality, liveness, probabilities, embedding));
         }
         return faces;
     }
@@ -146,12 +146,12 @@ public sealed record AnalyzedFace(
     {
         get
         {
-            var intraocular = Interocular;
+            var interocular = Interocular;
             // Coincident eyes give a yaw of 0 instead of dividing by zero.
-            if (intraocular <= double.Epsilon) return 0;
+            if (interocular <= double.Epsilon) return 0;
             var eyeMidX = (Landmarks.LeftEye.X + Landmarks.RightEye.X) / 2.0;
             // Example: eyes at x=40 and x=60 with the nose at x=55 give (55-50)/20 = 0.25.
-            return (Landmarks.Nose.X - eyeMidX) / intraocular;
+            return (Landmarks.Nose.X - eyeMidX) / interocular;
         }
     }
 

@@ -132,7 +132,7 @@ public sealed class YuNetFaceDetector : IFaceDetector
         // OpenCV needs a top-K of at least 1, so maxFaces 0 becomes 1 here. The cache still
         // records 0, which keeps repeat calls from rebuilding, and the Detect loop then returns no
         // rows.
-        _detector = OpenCvSharp.FaceDetectorYN.Create(
+        _detector = FaceDetectorYN.Create(
             _modelPath,
             string.Empty,
             imageSize,

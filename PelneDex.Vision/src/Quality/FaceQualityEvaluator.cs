@@ -1,13 +1,12 @@
 using PelneDex.Core.Vision;
 using PelneDex.Vision.Detection;
 using OpenCvSharp;
-using ProductFaceQuality = PelneDex.Core.Vision.FaceQuality;
 
 namespace PelneDex.Vision.Quality;
 
 public sealed class FaceQualityEvaluator
 {
-    public ProductFaceQuality Evaluate(
+    public FaceQuality Evaluate(
         FaceDetectionResult detection,
         Mat alignedFace,
         int frameWidth,
@@ -66,7 +65,7 @@ public sealed class FaceQualityEvaluator
             + 0.30 * sharpnessScore
             + 0.20 * exposureScore
             + 0.20 * poseScore;
-        return new ProductFaceQuality(Math.Clamp(score, 0, 1), issues);
+        return new FaceQuality(Math.Clamp(score, 0, 1), issues);
     }
 
     private static (double Variance, double Mean) MeasureAppearance(Mat alignedFace)
