@@ -54,14 +54,14 @@ public sealed class FaceAligner
     /// </summary>
     private static Mat EstimateSimilarityTransform(FaceLandmarks landmarks)
     {
-        Span<double> srcX = stackalloc double[5];
-        Span<double> srcY = stackalloc double[5];
+        Span<double> srcX = stackalloc double[FaceLandmarks.PointCount];
+        Span<double> srcY = stackalloc double[FaceLandmarks.PointCount];
 
         double sourceMeanX = 0, sourceMeanY = 0, targetMeanX = 0, targetMeanY = 0;
 
         // Landmark i is paired with template point i, so the landmark order must match the
         // template order or the crop comes out mirrored or skewed.
-        for (var index = 0; index < 5; index++)
+        for (var index = 0; index < FaceLandmarks.PointCount; index++)
         {
             srcX[index] = landmarks[index].X;
             srcY[index] = landmarks[index].Y;
@@ -71,11 +71,11 @@ public sealed class FaceAligner
             targetMeanY += CanonicalTemplate[index].Y;
         }
 
-        sourceMeanX /= 5; sourceMeanY /= 5; targetMeanX /= 5; targetMeanY /= 5;
+        sourceMeanX /= FaceLandmarks.PointCount; sourceMeanY /= FaceLandmarks.PointCount; targetMeanX /= FaceLandmarks.PointCount; targetMeanY /= FaceLandmarks.PointCount;
 
         double sourceVariance = 0, sigmaXx = 0, sigmaXy = 0, sigmaYx = 0, sigmaYy = 0;
 
-        for (var index = 0; index < 5; index++)
+        for (var index = 0; index < FaceLandmarks.PointCount; index++)
         {
             var dx = srcX[index] - sourceMeanX;
             var dy = srcY[index] - sourceMeanY;
@@ -88,7 +88,7 @@ public sealed class FaceAligner
             sigmaYx += ty * dx; sigmaYy += ty * dy;
         }
 
-        sourceVariance /= 5;
+        sourceVariance /= FaceLandmarks.PointCount;
 
         // When all five landmarks coincide, the variance is zero and the scale below would divide
         // by it. An empty Mat makes TryAlign return false.
@@ -97,7 +97,7 @@ public sealed class FaceAligner
             return new Mat();
         }
 
-        sigmaXx /= 5; sigmaXy /= 5; sigmaYx /= 5; sigmaYy /= 5;
+        sigmaXx /= FaceLandmarks.PointCount; sigmaXy /= FaceLandmarks.PointCount; sigmaYx /= FaceLandmarks.PointCount; sigmaYy /= FaceLandmarks.PointCount;
 
         using var covariance = new Mat(2, 2, MatType.CV_64FC1);
         covariance.Set(0, 0, sigmaXx); covariance.Set(0, 1, sigmaXy);
