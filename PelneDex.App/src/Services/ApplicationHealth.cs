@@ -21,9 +21,8 @@ public sealed class ApplicationHealth
         HealthIssue snapshot;
         using (_gate.EnterScope())
         {
-            // Clearing masks the flag out through int, e.g. issues 0b0110 with issue 0b0010 gives
-            // 0b0100.
-            var updated = present ? (_issues | issue) : (HealthIssue)((int)_issues & ~(int)issue);
+            // Clearing masks the flag out, e.g. issues 0b0110 with issue 0b0010 gives 0b0100.
+            var updated = present ? (_issues | issue) : (_issues & ~issue);
             // No event is raised when the set is unchanged, so repeated refreshes do not notify
             // listeners.
             if (updated == _issues)

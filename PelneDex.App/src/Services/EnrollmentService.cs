@@ -16,7 +16,7 @@ namespace PelneDex.App.Services;
 public sealed record EnrollmentAttempt(
     bool Accepted,
     EnrollmentRejection Rejection,
-    PelneDex.Core.Vision.FaceQualityIssue QualityIssues,
+    FaceQualityIssue QualityIssues,
     double QualityScore,
     double LivenessConfidence,
     EnrollmentStep NextStep,

@@ -447,7 +447,7 @@ public sealed class MonitoringService : IDisposable
 
         foreach (var face in observation.Faces)
         {
-            // Grace needs a Confirmed match to the guarded owner and a liveness result that allows
+            // Grace needs an Authorized match to the guarded owner and a liveness result that allows
             // authorization. A weaker match or a spoofed face never counts.
             if (face.Match is { Confidence: IdentityConfidence.Authorized } match && match.UserId == ownerId
                 && face.Liveness.AllowsAuthorization)

@@ -316,7 +316,7 @@ public sealed class OwnerGuardService
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
-    /// <summary>Records that the protection was shown, so operators can audit prompt frequency.</summary>
+    /// <summary>Records that the owner prompt was shown, so operators can audit prompt frequency.</summary>
     public void NotifyChallenge() =>
         _events.Publish(SecurityEventType.OwnerGuardChallenged, SecurityEventSeverity.Information);
 

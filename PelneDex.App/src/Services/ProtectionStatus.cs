@@ -120,8 +120,8 @@ public static class ProtectionStatusEvaluator
         if (issues.HasFlag(HealthIssue.ModelIntegrityFailed)) return PrimaryActionKind.Unavailable;
         if (issues.HasFlag(HealthIssue.NoOwnerEnrolled)) return PrimaryActionKind.AddOwner;
         if (issues.HasFlag(HealthIssue.NoCameraSelected)) return PrimaryActionKind.SelectCamera;
-        // Any remaining flag blocks starting; only an issue set of zero allows Start or Stop.
-        if (issues != 0) return PrimaryActionKind.CompleteSetup;
+        // Any remaining flag blocks starting; only an empty issue set allows Start or Stop.
+        if (issues != HealthIssue.None) return PrimaryActionKind.CompleteSetup;
         if (!monitoringRunning) return PrimaryActionKind.StartProtection;
         return PrimaryActionKind.StopProtection;
     }
