@@ -164,8 +164,7 @@ public sealed partial class DashboardViewModel : ObservableObject
         CameraText = _presenter.Camera(snapshot.CameraStatus);
         FaceCount = snapshot.FaceCount;
         LivenessText = _presenter.Liveness(snapshot.Liveness);
-        var evidence = snapshot.Evidence;
-        CameraRecoveryHalted = evidence.CameraRecoveryHalted;
+        CameraRecoveryHalted = snapshot.Evidence.CameraRecoveryHalted;
         GraceActive = snapshot.GraceActive;
         // The grace text gets the remaining time both rounded up to whole minutes and rounded up
         // to whole seconds; 90.2 s gives 2 and 91.
@@ -223,18 +222,18 @@ public sealed partial class DashboardViewModel : ObservableObject
 
     private void UpdateNotice()
     {
-        var issue = _health.Issues;
+        var issues = _health.Issues;
         // Only one notice is shown, and the order sets priority: model integrity first, then
         // missing owner, missing camera, corrupt configuration and degraded templates.
-        NoticeText = issue.HasFlag(HealthIssue.ModelIntegrityFailed)
+        NoticeText = issues.HasFlag(HealthIssue.ModelIntegrityFailed)
             ? _localizer["Dashboard.NoticeModelFailure"]
-            : issue.HasFlag(HealthIssue.NoOwnerEnrolled)
+            : issues.HasFlag(HealthIssue.NoOwnerEnrolled)
                 ? _localizer["Dashboard.NoticeSetupRequired"]
-                : issue.HasFlag(HealthIssue.NoCameraSelected)
+                : issues.HasFlag(HealthIssue.NoCameraSelected)
                     ? _localizer["Dashboard.NoticeNoCamera"]
-                    : issue.HasFlag(HealthIssue.ConfigurationCorrupted)
+                    : issues.HasFlag(HealthIssue.ConfigurationCorrupted)
                         ? _localizer["Dashboard.NoticeConfigurationCorrupted"]
-                        : issue.HasFlag(HealthIssue.TemplatesDegraded)
+                        : issues.HasFlag(HealthIssue.TemplatesDegraded)
                             ? _localizer["Dashboard.NoticeTemplatesDegraded"]
                             : string.Empty;
         HasNotice = !string.IsNullOrEmpty(NoticeText);
@@ -290,10 +289,10 @@ public sealed partial class DashboardViewModel : ObservableObject
     {
         // The query asks for a single event at offset 0, and its first result is shown as the last
         // event; an empty result shows the no-event text.
-        var event_ = _events.Query(new SecurityEventQuery(null, null, null, 1, 0)).FirstOrDefault();
-        LastEventText = event_ is null
+        var lastEvent = _events.Query(new SecurityEventQuery(null, null, null, 1, 0)).FirstOrDefault();
+        LastEventText = lastEvent is null
             ? _localizer["Dashboard.NoEvent"]
-            : $"{event_.Timestamp.ToLocalTime():dd.MM.yyyy HH:mm} — {_presenter.Event(event_.Type)}";
+            : $"{lastEvent.Timestamp.ToLocalTime():dd.MM.yyyy HH:mm} — {_presenter.Event(lastEvent.Type)}";
     }
 
     private static ImageSource CreateBitmap(PelneDex.Core.Platform.PreviewFrame frame)

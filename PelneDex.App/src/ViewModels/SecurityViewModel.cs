@@ -283,16 +283,16 @@ public sealed partial class SecurityViewModel : ObservableObject
     /// </summary>
     private static void Dispatch(Action action)
     {
-        var dispatcher = WpfApplication.Current;
-        if (dispatcher is null)
+        var application = WpfApplication.Current;
+        if (application is null)
         {
             return;
         }
 
         // Runs inline on the UI thread. From other threads it is queued and returns without
         // waiting.
-        if (dispatcher.Dispatcher.CheckAccess()) action();
-        else dispatcher.Dispatcher.BeginInvoke(action);
+        if (application.Dispatcher.CheckAccess()) action();
+        else application.Dispatcher.BeginInvoke(action);
     }
 
     private static Window? ActiveWindow()

@@ -10,7 +10,7 @@ using PelneDex.Core.Security.OwnerGuard;
 namespace PelneDex.App.Views;
 
 /// <summary>
-/// Pre-protection owner gate (blueprint §12.3): the owner presents a passphrase, a live face
+/// Pre-protection owner gate: the owner presents a passphrase, a live face
 /// check, or both before a protected action runs. The caller never learns whether anything
 /// matched — only whether the action may proceed.
 /// </summary>
@@ -78,7 +78,7 @@ public partial class OwnerGateWindow : Window
     /// </summary>
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        // Camera-missing fallback lives here (blueprint §21.1): if the owner requires the
+        // Camera-missing fallback lives here: if the owner requires the
         // camera but the device is actually absent, accept a passphrase when one is set.
         _mode = _verification.CameraConfigured || !CanFallBackToPassphrase()
             ? _guard.EffectiveMode
@@ -159,8 +159,7 @@ public partial class OwnerGateWindow : Window
         _faceCancellation?.Cancel();
         _faceCancellation?.Dispose();
         _faceCancellation = new CancellationTokenSource();
-        var token = _faceCancellation.Token;
-        _ = RunFaceLoopAsync(token);
+        _ = RunFaceLoopAsync(_faceCancellation.Token);
     }
 
     private async Task RunFaceLoopAsync(CancellationToken token)

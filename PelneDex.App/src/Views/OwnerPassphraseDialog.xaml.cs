@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using PelneDex.App.Localization;
+using PelneDex.Infrastructure.Security;
 
 namespace PelneDex.App.Views;
 
@@ -18,7 +19,7 @@ public partial class OwnerPassphraseDialog : Window
         NewLabel.Text = _localizer["OwnerGuard.NewPassphrase"];
         RepeatLabel.Text = _localizer["OwnerGuard.RepeatPassphrase"];
         HintText.Text = _localizer.Format("OwnerGuard.PassphraseHint",
-            4);
+            PassphraseHasher.MinimumLength);
         SaveButton.Content = _localizer["OwnerGuard.SavePassphrase"];
         CancelButton.Content = _localizer["OwnerGate.Cancel"];
 
@@ -58,12 +59,11 @@ public partial class OwnerPassphraseDialog : Window
     {
         var first = NewBox.Password;
         var second = RepeatBox.Password;
-        // Same minimum of 4 as the hint shown at start; change both together. Length counts UTF-16
-        // characters.
-        if (first.Length < 4)
+        // Same minimum as the hint shown at start. Length counts UTF-16 characters.
+        if (first.Length < PassphraseHasher.MinimumLength)
         {
             ShowError(_localizer.Format("OwnerGuard.PassphraseTooShort",
-                4));
+                PassphraseHasher.MinimumLength));
             return;
         }
 
