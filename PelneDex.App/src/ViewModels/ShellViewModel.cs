@@ -190,9 +190,9 @@ public sealed class StatusPresenter
     public string Reason(PelneDex.Core.Security.SecurityReason reason)
         => _localizer[$"Reason.{reason}"];
 
-    public string Camera(PelneDex.Core.Vision.CameraStatus status) => _localizer[$"Camera.{status}"];
+    public string Camera(CameraStatus status) => _localizer[$"Camera.{status}"];
 
-    public string Liveness(PelneDex.Core.Vision.LivenessOutcome outcome) => _localizer[$"Liveness.{outcome}"];
+    public string Liveness(LivenessOutcome outcome) => _localizer[$"Liveness.{outcome}"];
 
     public string Role(PelneDex.Core.Users.UserRole role) => _localizer[$"Role.{role}"];
 
